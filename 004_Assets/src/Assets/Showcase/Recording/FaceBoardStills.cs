@@ -2,8 +2,6 @@ using System;
 using System.Collections;
 using System.IO;
 using MHBridge;
-using MHBridge.Face;
-using MHBridge.FaceBoard;
 using UnityEngine;
 
 namespace MHBridge.Showcase.Recording

@@ -79,7 +79,7 @@ namespace MHBridge.Showcase.Recording
             _mode = mode;
             // A dry run does not record at all, whatever it was handed, so callers can build the
             // recorder unconditionally and let the mode decide.
-            _recorder = mode == ShotRunMode.DryRun ? null : recorder;
+            _recorder = mode == ShotRunMode.Preview ? null : recorder;
             _group = group;
             IsRunning = true;
 
@@ -320,7 +320,7 @@ namespace MHBridge.Showcase.Recording
             _recorder?.BeginShot(take);
 
             Debug.Log(tag + ": " +
-                      (_mode == ShotRunMode.DryRun
+                      (_mode == ShotRunMode.Preview
                           ? "playing " + duration.ToString("0.0") + " s (" + frameCount + " frames)."
                           : "recording " + (test ? "a test frame" : duration.ToString("0.0") + " s") +
                             " (" + frameCount + " frames)."), _list);
@@ -801,7 +801,7 @@ namespace MHBridge.Showcase.Recording
             if (move.start == CameraStart.SceneCamera)
             {
                 // Whether the camera keeps looking at its pivot while it swings around it.
-                bool follow = move.pivot != SceneCameraPivot.Fixed;
+                bool follow = move.pivot != SceneCameraPivot.FocusPoint;
 
                 // The scene camera's own offset from the point it looks at, kept through the
                 // dolly and the orbit below, so both move the camera rather than reframe it.
