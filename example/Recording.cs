@@ -53,11 +53,11 @@ namespace MHBridge.Example
             list.scenePath = ScenePath;
             list.shots = new[]
             {
-                new Shot { id = "S1_orbit", duration = 1f,
+                new Shot { id = "Scene_orbit", duration = 1f,
                     camera = { start = CameraStart.SceneCamera, pivot = SceneCameraPivot.WorldPoint, pivotPoint = new Vector3(0f, 1.5f, 0f), orbitYaw = 30f } },
-                new Shot { id = "S2_mirror", duration = 1f,
+                new Shot { id = "Scene_mirror", duration = 1f,
                     camera = { start = CameraStart.SceneCamera, pivot = SceneCameraPivot.SceneObject, pivotObject = "SceneCharacter", mirrorEnd = true, dolly = 0.8f, lift = 0.1f } },
-                new Shot { id = "L1_pair", duration = 1f, bodyClip = Scenes.Clip("Demo_Walk", 2f, true), faceClip = Scenes.Clip("Demo_Talk", 3f),
+                new Shot { id = "Look_pair", duration = 1f, bodyClip = Scenes.Clip("Demo_Walk", 2f, true), faceClip = Scenes.Clip("Demo_Talk", 3f),
                     actors = new[] { new ShotActor { prefab = actor, offset = new Vector3(-0.4f, 0f, 0f) },
                                      new ShotActor { prefab = actor, offset = new Vector3(0.4f, 0f, 0f), yaw = -15f, faceStartSeconds = 1f } },
                     camera = { start = CameraStart.LookAtBone, targetBone = "head", framingFrom = 0.9f, framingTo = 0.6f, yawTo = 20f } },

@@ -14,7 +14,7 @@ namespace MHBridge.Tests
     {
         public static string Assets()
         {
-            var dir = Path.Combine(Path.GetTempPath(), "mhbridge-tests", Path.GetRandomFileName(), "Assets");
+            var dir = Path.Combine(Path.GetTempPath(), "mhbridge-tests", Path.GetRandomFileName(), "Project", "Assets");
             Directory.CreateDirectory(dir);
             return dir;
         }
