@@ -26,8 +26,8 @@ namespace MHBridge.Example
             var bones = Skeleton(root.transform, dna);
             Transform head = Array.Find(bones, b => b.name == "head");
             var focus = Child(head, "Focus").AddComponent<SphereCollider>();
-            focus.transform.localPosition = new Vector3(0f, 0.06f, 0.05f);
-            focus.radius = 0.1f;
+            focus.transform.localPosition = new Vector3(0f, 0.06f, 0f);
+            focus.radius = 0.09f;
 
             var body = Child(root.transform, "body_LodGroup");
             Renderer<SkinnedMeshRenderer>(body, "body_LOD0", "Body_Bare");

@@ -371,9 +371,7 @@ MHR_API int MHR_GetRawControlCount(void* dna) { return DNA_GET(raws.size()); }
 MHR_API int MHR_GetJointCount(void* dna) { return DNA_GET(joints.size()); }
 MHR_API int MHR_GetBlendShapeChannelCount(void* dna) { return DNA_GET(channels.size()); }
 MHR_API int MHR_GetAnimatedMapCount(void* dna) { return DNA_GET(maps.size()); }
-MHR_API int MHR_GetMeshCount(void* dna) { return DNA_GET(meshes.size()); }
 MHR_API int MHR_GetTranslationUnit(void* dna) { return DNA_GET(translationUnit); }
-MHR_API int MHR_GetRotationUnit(void* dna) { return DNA_GET(rotationUnit); }
 #undef DNA_GET
 
 MHR_API int MHR_GetJointName(void* dna, int i, char* buf, int cap) {
@@ -384,10 +382,6 @@ MHR_API int MHR_GetRawControlName(void* dna, int i, char* buf, int cap) { return
 MHR_API int MHR_GetGUIControlName(void* dna, int i, char* buf, int cap) { return copyName(dna ? at(((Dna*)dna)->guis, i) : nullptr, buf, cap); }
 MHR_API int MHR_GetBlendShapeChannelName(void* dna, int i, char* buf, int cap) { return copyName(dna ? at(((Dna*)dna)->channels, i) : nullptr, buf, cap); }
 MHR_API int MHR_GetAnimatedMapName(void* dna, int i, char* buf, int cap) { return copyName(dna ? at(((Dna*)dna)->maps, i) : nullptr, buf, cap); }
-MHR_API int MHR_GetMeshName(void* dna, int i, char* buf, int cap) {
-    const Dna* d = (const Dna*)dna;
-    return copyName(d && i >= 0 && i < (int)d->meshes.size() ? &d->meshes[i].name : nullptr, buf, cap);
-}
 
 // The parent's index; -1 for a root joint and for a bad index.
 MHR_API int MHR_GetJointParentIndex(void* dna, int i) {

@@ -83,7 +83,6 @@ namespace UnityEngine
         public int fullPathHash { get; internal set; }
         public float length { get; internal set; }
         public float normalizedTime { get; internal set; }
-        public bool IsName(string name) => Animator.StringToHash(name) == fullPathHash;
     }
 
     public sealed class Animator : Behaviour
@@ -135,11 +134,9 @@ namespace UnityEngine
         public float GetFloat(string name) => _floats.TryGetValue(name, out var v) ? v : 0f;
         public void SetInteger(string name, int value) => _ints[name] = value;
         public int GetInteger(string name) => _ints.TryGetValue(name, out var v) ? v : 0;
-        public void SetBool(string name, bool value) => _bools[name] = value;
         public bool GetBool(string name) => _bools.TryGetValue(name, out var v) && v;
         // A trigger stays set until the state machine consumes it; the stand-in has no transitions.
         public void SetTrigger(string name) => _bools[name] = true;
-        public void ResetTrigger(string name) => _bools[name] = false;
 
         public int GetLayerIndex(string layerName)
         {
@@ -150,7 +147,6 @@ namespace UnityEngine
         }
 
         public void SetLayerWeight(int layer, float weight) { Sync(); _weights[layer] = weight; }
-        public float GetLayerWeight(int layer) { Sync(); return _weights[layer]; }
         public bool IsInTransition(int layer) => false;
 
         public void Play(string stateName, int layer = -1, float normalizedTime = 0f) => Play(Find(stateName, layer, out int l), l, normalizedTime);

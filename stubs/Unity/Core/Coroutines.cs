@@ -19,8 +19,6 @@ namespace UnityEngine
 
     public class AsyncOperation : YieldInstruction
     {
-        public bool isDone => true;
-        public float progress => 1f;
     }
 
     internal static class Coroutines
@@ -50,12 +48,6 @@ namespace UnityEngine
             if (co == null) return;
             co.done = true;
             s_running.Remove(co);
-        }
-
-        internal static void StopAll(MonoBehaviour owner)
-        {
-            foreach (var co in new List<Coroutine>(s_running))
-                if (co.owner == (object)owner) Stop(co);
         }
 
         // Coroutines of destroyed or deactivated objects stop for good.

@@ -46,7 +46,6 @@ namespace UnityEngine
             }
         }
 
-        public bool CompareTag(string t) => tag == t;
 
         public void SetActive(bool value)
         {
@@ -63,8 +62,7 @@ namespace UnityEngine
         public Component AddComponent(Type type)
         {
             foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var needed in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
-                    if (needed != null && GetComponent(needed) == null) AddComponent(needed);
+                if (GetComponent(req.m_Type0) == null) AddComponent(req.m_Type0);
             if (type == typeof(RectTransform)) return BecomeRect();
             if (type == typeof(Transform)) return transform;
             var c = (Component)Activator.CreateInstance(type, true);
@@ -138,7 +136,6 @@ namespace UnityEngine
         public Transform transform => gameObject.transform;
         public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         public override string name { get => gameObject.name; set => gameObject.name = value; }
-        public bool CompareTag(string t) => gameObject.tag == t;
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
@@ -179,7 +176,6 @@ namespace UnityEngine
 
         public Coroutine StartCoroutine(System.Collections.IEnumerator routine) => Coroutines.Start(this, routine);
         public void StopCoroutine(Coroutine routine) => Coroutines.Stop(routine);
-        public void StopAllCoroutines() => Coroutines.StopAll(this);
     }
 
     // Finds a message (Awake, Start, LateUpdate, ...) by name on the object's type, private ones

@@ -33,7 +33,6 @@ namespace UnityEngine
             return target;
         }
 
-        public static void FromJsonOverwrite(string json, object objectToOverwrite) => Overwrite(json, objectToOverwrite);
 
         static void Overwrite(string json, object target)
         {

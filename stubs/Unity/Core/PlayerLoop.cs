@@ -103,7 +103,6 @@ namespace UnityEngine.SceneManagement
         internal SceneData data;
         public string path => data?.path ?? "";
         public string name => data?.name ?? "";
-        public bool isLoaded => data != null;
         public GameObject[] GetRootGameObjects() => data == null ? new GameObject[0] : new List<GameObject>(data.roots).ToArray();
     }
 

@@ -23,7 +23,6 @@ namespace UnityEngine
     {
         internal readonly Dictionary<int, Vector4> values = new Dictionary<int, Vector4>();
 
-        public bool isEmpty => values.Count == 0;
         public void Clear() => values.Clear();
         public void SetFloat(int id, float value) => values[id] = new Vector4(value, 0f, 0f, 0f);
         public void SetVector(int id, Vector4 value) => values[id] = value;
@@ -64,7 +63,6 @@ namespace UnityEngine
             set { if (m_Materials.Length == 0) m_Materials = new Material[1]; m_Materials[0] = value; }
         }
 
-        public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set => m_Materials = value ?? new Material[0]; }
 
         public void GetPropertyBlock(MaterialPropertyBlock dest)
         {
@@ -154,7 +152,6 @@ namespace UnityEngine
             if (t < 0f || t > maxDistance) return false;
             hitInfo.distance = t;
             hitInfo.point = ray.GetPoint(t);
-            hitInfo.normal = (hitInfo.point - transform.TransformPoint(center)).normalized;
             return true;
         }
     }

@@ -26,7 +26,6 @@ namespace UnityEngine
     public static class Application
     {
         public static bool isPlaying { get; internal set; }
-        public static bool isEditor => true;
         public static bool runInBackground { get; set; }
         // The project's Assets folder; the host chooses it.
         public static string dataPath { get; internal set; } = Path.Combine(Path.GetTempPath(), "MHBridgeProject", "Assets");

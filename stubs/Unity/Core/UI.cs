@@ -12,7 +12,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction> _listeners = new List<UnityAction>();
         public void AddListener(UnityAction call) => _listeners.Add(call);
-        public void RemoveListener(UnityAction call) => _listeners.Remove(call);
         public void Invoke() { foreach (var l in _listeners.ToArray()) l(); }
     }
 }
@@ -119,7 +118,6 @@ namespace UnityEngine.InputSystem.Controls
         bool _pressed, _pressedLastFrame;
         public bool isPressed => _pressed;
         public bool wasPressedThisFrame => _pressed && !_pressedLastFrame;
-        public bool wasReleasedThisFrame => !_pressed && _pressedLastFrame;
         public void SetPressed(bool pressed) => _pressed = pressed;
         internal void EndFrame() => _pressedLastFrame = _pressed;
     }

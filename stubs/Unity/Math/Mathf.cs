@@ -9,7 +9,6 @@ namespace UnityEngine
         public const float PI = (float)Math.PI;
         public const float Deg2Rad = PI / 180f;
         public const float Rad2Deg = 180f / PI;
-        public const float Epsilon = float.Epsilon;
 
         public static float Abs(float f) => Math.Abs(f);
         public static int Abs(int i) => Math.Abs(i);
@@ -42,7 +41,6 @@ namespace UnityEngine
 
         // Lerp clamps t to [0, 1].
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0f;
 
         // Clamps t, eases it with -2t^3 + 3t^2, then interpolates.
         public static float SmoothStep(float from, float to, float t)
@@ -58,7 +56,5 @@ namespace UnityEngine
         public static float PingPong(float t, float length) => length - Abs(Repeat(t, length * 2f) - length);
 
         // True when a and b differ by less than a millionth of the larger magnitude (or a few float ulps near zero).
-        public static bool Approximately(float a, float b) =>
-            Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), Epsilon * 8f);
     }
 }

@@ -107,7 +107,6 @@ namespace UnityEngine.UIElements
             }
         }
 
-        public Label labelElement => _labelElement;
 
         public bool value
         {

@@ -29,7 +29,6 @@ namespace UnityEngine.UIElements
 
     public abstract class EventBase<T> : EventBase where T : EventBase<T>, new()
     {
-        public static T GetPooled() => new T();
     }
 
     public interface IPointerEvent

@@ -13,11 +13,9 @@ namespace UnityEngine.UIElements
     {
         internal MeshGenerationContext(VisualElement element, Painter2D painter)
         {
-            visualElement = element;
             painter2D = painter;
         }
 
-        public VisualElement visualElement { get; }
         public Painter2D painter2D { get; }
     }
 

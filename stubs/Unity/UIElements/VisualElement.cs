@@ -33,7 +33,6 @@ namespace UnityEngine.UIElements
 
         public string name { get; set; }
         public VisualElement parent { get; private set; }
-        public int childCount => _children.Count;
         public IStyle style => inlineStyle;
         public PickingMode pickingMode { get; set; } = PickingMode.Position;
 
@@ -112,11 +111,9 @@ namespace UnityEngine.UIElements
             if (!string.IsNullOrEmpty(className) && !_classes.Contains(className)) _classes.Add(className);
         }
 
-        public void RemoveFromClassList(string className) => _classes.Remove(className);
 
         public bool ClassListContains(string className) => _classes.Contains(className);
 
-        public IEnumerable<string> GetClasses() => _classes;
 
         // ---- queries: first match among the descendants (self excluded), depth first ----
 
