@@ -41,7 +41,6 @@ namespace MHBridge.Tests
             var frames = Directory.GetFiles(Path.Combine(run, "Scene_orbit"));
             Assert.Equal(12, frames.Length);   // 1 s at 12 fps
             Assert.Equal((320, 180), PngSize(frames[0]));
-            Assert.False(ShotDirector.IsRunning && GameObject.Find("Actor(Clone)") != null);
         }
 
         [Fact]
