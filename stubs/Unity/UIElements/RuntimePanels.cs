@@ -34,7 +34,7 @@ namespace UnityEngine.UIElements
         }
 
         // Whether the element is in the tree of a live panel.
-        public static bool IsLive(VisualElement e)
+        internal static bool IsLive(VisualElement e)
         {
             if (e == null) return false;
             while (e.parent != null) e = e.parent;
