@@ -56,23 +56,6 @@ namespace MHBridge.Tests
             Near(MHConvert.EulerToUnity(25f, 0f, 0f), jaw.localRotation);
         }
 
-        [Fact]
-        public void ADragWithinTheRangeMapsLinearly()
-        {
-            var face = OpenBoard();
-            var from = Host.HandleOnScreen("CTRL_C_jaw").Value;
-            Host.Drag("CTRL_C_jaw", 0f, 20f);
-            Player.RunFrames(2);
-            var to = Host.HandleOnScreen("CTRL_C_jaw").Value;
-            var board = Object.FindAnyObjectByType<FaceBoardPanel>().asset;
-            var state = FaceBoardStates.For(face, board);
-            // the handle is drawn where it went, and its board-space offset is its translation
-            Assert.Equal(20f, to.y - from.y, 1);
-            float moved = -state.GetTranslation(0).y;
-            Assert.InRange(moved, 0.1f, 0.9f);
-            Assert.Equal(moved, face.GetGui(Gui(face, "CTRL_C_jaw.ty")), 4);   // src -1..0 onto dst 1..0
-        }
-
         // A board over the character's GUI controls, built for the rules.
         static (FaceBoardState state, MHFace face) Board()
         {

@@ -1,6 +1,6 @@
 // MHBridgeRig stand-in: a small stand-in for Epic's DNA reader and RigLogic behind the native
 // MHBridgeRig plugin. It reads a plain-text stand-in DNA (one record a line, '#' starts a comment;
-// see DESIGN.md, "The native rig stand-in"), not Epic's binary DNA format, and evaluates the rig
+// the records are described at the top of face.dna), not Epic's binary DNA format, and evaluates the rig
 // linearly. Written for this project from its callers (MHBridgeNative, MHRig, MHFace); it exports
 // only the functions those callers reach.
 #include <algorithm>

@@ -33,7 +33,6 @@ namespace UnityEngine
         public sealed class Layer
         {
             public string name;
-            public float defaultWeight = 1f;
             public State[] states = new State[0];   // the first is the default state
         }
 
@@ -99,7 +98,7 @@ namespace UnityEngine
 
         public RuntimeAnimatorController runtimeAnimatorController { get => m_Controller; set { m_Controller = value; Sync(); } }
 
-        // The layers follow the controller: every layer plays its default state, at its weight.
+        // The layers follow the controller: every layer plays its default state, at weight 1.
         RuntimeAnimatorController _layersOf;
         void Sync()
         {
@@ -111,7 +110,7 @@ namespace UnityEngine
             _playTime = new float[n];
             for (int i = 0; i < n; i++)
             {
-                _weights[i] = i == 0 ? 1f : m_Controller.layers[i].defaultWeight;
+                _weights[i] = 1f;
                 _playing[i] = m_Controller.layers[i].states.Length > 0 ? m_Controller.layers[i].states[0] : null;
             }
         }

@@ -1,6 +1,7 @@
 // Stand-in for the Unity Editor's file panels: the host chooses what the next panel answers, as a
 // person would in the dialog; with no answer chosen, the panel is cancelled ("").
 using System.Collections.Generic;
+using System.IO;
 
 namespace UnityEditor
 {
@@ -14,7 +15,12 @@ namespace UnityEditor
         // Stand-in only: the path the next panel answers with.
         public static void AnswerNextPanel(string path) => s_answers.Enqueue(path ?? "");
 
-        public static string OpenFilePanel(string title, string directory, string extension) => Answer(directory);
+        // Like a real open panel, only a file that exists can be picked; anything else cancels.
+        public static string OpenFilePanel(string title, string directory, string extension)
+        {
+            string path = Answer(directory);
+            return File.Exists(path) ? path : "";
+        }
 
         public static string SaveFilePanel(string title, string directory, string defaultName, string extension) => Answer(directory);
 

@@ -14,7 +14,6 @@ namespace UnityEngine
         bool _activeSelf = true;
 
         public string tag { get; set; } = "Untagged";
-        public int layer { get; set; }
         public Transform transform => (Transform)components[0];
 
         public GameObject() : this("New Game Object") { }
@@ -45,7 +44,6 @@ namespace UnityEngine
                 return true;
             }
         }
-
 
         public void SetActive(bool value)
         {
@@ -131,14 +129,12 @@ namespace UnityEngine
 
     public class Component : Object
     {
-        internal GameObject gameObjectField;
-        public GameObject gameObject { get => gameObjectField; internal set => gameObjectField = value; }
+        public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         public override string name { get => gameObject.name; set => gameObject.name = value; }
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => gameObject.GetComponentInParent<T>(includeInactive);

@@ -33,7 +33,6 @@ namespace UnityEngine
             return target;
         }
 
-
         static void Overwrite(string json, object target)
         {
             try

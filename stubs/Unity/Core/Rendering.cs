@@ -63,7 +63,6 @@ namespace UnityEngine
             set { if (m_Materials.Length == 0) m_Materials = new Material[1]; m_Materials[0] = value; }
         }
 
-
         public void GetPropertyBlock(MaterialPropertyBlock dest)
         {
             dest.values.Clear();

@@ -251,7 +251,7 @@ namespace UnityEngine
 
         static GameObject CloneTree(GameObject src, Dictionary<Object, Object> map)
         {
-            var go = new GameObject(src.name, (SceneData)null) { tag = src.tag, layer = src.layer };
+            var go = new GameObject(src.name, (SceneData)null) { tag = src.tag };
             if (!src.activeSelf) go.SetActive(false);
             if (src.transform is RectTransform) go.AddComponent(typeof(RectTransform));
             map[src] = go;

@@ -54,7 +54,5 @@ namespace UnityEngine
         public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
         // Goes 0 -> length -> 0 as t grows.
         public static float PingPong(float t, float length) => length - Abs(Repeat(t, length * 2f) - length);
-
-        // True when a and b differ by less than a millionth of the larger magnitude (or a few float ulps near zero).
     }
 }

@@ -107,16 +107,14 @@ namespace UnityEngine.UIElements
             }
         }
 
-
         public bool value
         {
             get => _value;
             set
             {
                 if (_value == value) return;
-                bool previous = _value;
                 SetValueWithoutNotify(value);
-                EventDispatch.Send(new ChangeEvent<bool> { previousValue = previous, newValue = value }, this);
+                EventDispatch.Send(new ChangeEvent<bool> { newValue = value }, this);
             }
         }
 

@@ -11,7 +11,6 @@ namespace UnityEngine.UIElements
 
     public interface IEventHandler
     {
-        void SendEvent(EventBase e);
         void HandleEvent(EventBase evt);
     }
 
@@ -31,15 +30,7 @@ namespace UnityEngine.UIElements
     {
     }
 
-    public interface IPointerEvent
-    {
-        int pointerId { get; }
-        int button { get; }
-        Vector2 position { get; }
-        Vector2 localPosition { get; }
-    }
-
-    public abstract class PointerEventBase<T> : EventBase<T>, IPointerEvent where T : PointerEventBase<T>, new()
+    public abstract class PointerEventBase<T> : EventBase<T> where T : PointerEventBase<T>, new()
     {
         protected PointerEventBase() { bubbles = true; }
         public int pointerId { get; set; }
@@ -68,16 +59,11 @@ namespace UnityEngine.UIElements
     }
 
     // Sent after a layout to each element whose layout rect changed (first layout included).
-    public sealed class GeometryChangedEvent : EventBase<GeometryChangedEvent>
-    {
-        public Rect oldRect { get; set; }
-        public Rect newRect { get; set; }
-    }
+    public sealed class GeometryChangedEvent : EventBase<GeometryChangedEvent> { }
 
     public sealed class ChangeEvent<T> : EventBase<ChangeEvent<T>>
     {
         public ChangeEvent() { bubbles = true; }
-        public T previousValue { get; set; }
         public T newValue { get; set; }
     }
 
@@ -92,12 +78,6 @@ namespace UnityEngine.UIElements
         public static bool RegisterValueChangedCallback<T>(this INotifyValueChanged<T> control, EventCallback<ChangeEvent<T>> callback)
         {
             if (control is CallbackEventHandler h) { h.RegisterCallback(callback); return true; }
-            return false;
-        }
-
-        public static bool UnregisterValueChangedCallback<T>(this INotifyValueChanged<T> control, EventCallback<ChangeEvent<T>> callback)
-        {
-            if (control is CallbackEventHandler h) { h.UnregisterCallback(callback); return true; }
             return false;
         }
     }
@@ -149,9 +129,6 @@ namespace UnityEngine.UIElements
             if (evt == null || !_callbacks.TryGetValue(evt.GetType(), out var list) || list.Count == 0) return;
             foreach (var en in list.ToArray()) en.invoke(evt);
         }
-
-        // Dispatches at once with this as the target (bubbling to the ancestors if the event bubbles).
-        public void SendEvent(EventBase e) => EventDispatch.Send(e, this);
     }
 
     internal static class EventDispatch

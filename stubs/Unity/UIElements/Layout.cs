@@ -5,12 +5,12 @@
 //   box; left+right without width stretches; bottom (or right) without top (or left) anchors to that edge;
 //   neither: the content start; no width/height: the content size.
 // - relative children flow in flexDirection (Column by default, or Row) with margins; flexGrow shares the
-//   leftover main-axis space, flexShrink (default 1) takes back an overflow; justifyContent FlexStart,
-//   Center, FlexEnd, SpaceBetween; on the cross axis a child stretches unless it has a size or alignItems
+//   leftover main-axis space, flexShrink (default 1) takes back an overflow; justifyContent FlexStart or
+//   SpaceBetween; on the cross axis a child stretches unless it has a size or alignItems
 //   is not Stretch (then it takes its content size, placed per alignItems).
 // - content size: text measures Length * fontSize * 0.55 by fontSize * 1.3 (fontSize inherited, 12 at
-//   the root); a container measures its relative children; padding and border widths added; minWidth and
-//   minHeight respected.
+//   the root); a container measures its relative children; padding and border widths added; minWidth
+//   respected.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -19,15 +19,9 @@ namespace UnityEngine.UIElements
 {
     internal static class Layout
     {
-        internal struct Change
-        {
-            public VisualElement element;
-            public Rect oldRect, newRect;
-        }
-
         struct Edges { public float l, t, r, b; }
 
-        internal static void LayoutRoot(VisualElement root, float width, float height, List<Change> changed)
+        internal static void LayoutRoot(VisualElement root, float width, float height, List<VisualElement> changed)
         {
             Place(root, 0f, 0f, width, height, 0f, 0f, width, changed);
         }
@@ -38,7 +32,6 @@ namespace UnityEngine.UIElements
         {
             var a = f(e.inlineStyle);
             if (a.keyword == StyleKeyword.Undefined) return a.value;
-            if (a.keyword != StyleKeyword.Null) return null; // Auto, None, Initial
             var b = f(e.sheetStyle);
             if (b.keyword == StyleKeyword.Undefined) return b.value;
             return null;
@@ -101,7 +94,6 @@ namespace UnityEngine.UIElements
         };
 
         static float MinW(VisualElement e, float basisW) => Px(Len(e, s => s.minWidth), basisW) ?? 0f;
-        static float MinH(VisualElement e, float basisH) => Px(Len(e, s => s.minHeight), basisH) ?? 0f;
 
         // ---- measuring: outer size without margins ----
 
@@ -119,7 +111,7 @@ namespace UnityEngine.UIElements
                 MeasureContent(e, innerW, innerH, out cw, out ch);
             }
             w = Math.Max(ew ?? cw + p.l + p.r + b.l + b.r, MinW(e, basisW));
-            h = Math.Max(eh ?? ch + p.t + p.b + b.t + b.b, MinH(e, basisH));
+            h = eh ?? ch + p.t + p.b + b.t + b.b;
         }
 
         static void MeasureContent(VisualElement e, float innerW, float innerH, out float w, out float h)
@@ -149,15 +141,13 @@ namespace UnityEngine.UIElements
         // ---- placing ----
 
         static void Place(VisualElement e, float x, float y, float w, float h, float parentWorldX, float parentWorldY,
-            float basisW, List<Change> changed)
+            float basisW, List<VisualElement> changed)
         {
             w = Math.Max(0f, w);
             h = Math.Max(0f, h);
-            var rect = new Rect(x, y, w, h);
             var old = e.layoutRect;
-            if (!e.laidOut || old.x != x || old.y != y || old.width != w || old.height != h)
-                changed.Add(new Change { element = e, oldRect = e.laidOut ? old : new Rect(0f, 0f, 0f, 0f), newRect = rect });
-            e.layoutRect = rect;
+            if (!e.laidOut || old.x != x || old.y != y || old.width != w || old.height != h) changed.Add(e);
+            e.layoutRect = new Rect(x, y, w, h);
             e.laidOut = true;
             e.worldX = parentWorldX + x;
             e.worldY = parentWorldY + y;
@@ -178,7 +168,7 @@ namespace UnityEngine.UIElements
         }
 
         static void PlaceAbsolute(VisualElement e, VisualElement c, float ox, float oy, float pw, float ph,
-            float cx, float cy, List<Change> changed)
+            float cx, float cy, List<VisualElement> changed)
         {
             var m = Margin(c, pw);
             float? l = Px(Len(c, s => s.left), pw), r = Px(Len(c, s => s.right), pw);
@@ -191,7 +181,6 @@ namespace UnityEngine.UIElements
             float w = ew ?? (l != null && r != null ? pw - l.Value - r.Value - m.l - m.r : mw);
             float h = eh ?? (t != null && bo != null ? ph - t.Value - bo.Value - m.t - m.b : mh);
             w = Math.Max(w, MinW(c, pw));
-            h = Math.Max(h, MinH(c, ph));
 
             float x = l != null ? ox + l.Value + m.l : r != null ? ox + pw - r.Value - w - m.r : cx + m.l;
             float y = t != null ? oy + t.Value + m.t : bo != null ? oy + ph - bo.Value - h - m.b : cy + m.t;
@@ -205,7 +194,7 @@ namespace UnityEngine.UIElements
             public float main, cross, grow, shrink, minMain;
         }
 
-        static void Flow(VisualElement e, float cx, float cy, float cw, float ch, List<Change> changed)
+        static void Flow(VisualElement e, float cx, float cy, float cw, float ch, List<VisualElement> changed)
         {
             bool row = Enm(e, s => s.flexDirection, FlexDirection.Column) == FlexDirection.Row;
             var justify = Enm(e, s => s.justifyContent, Justify.FlexStart);
@@ -221,11 +210,11 @@ namespace UnityEngine.UIElements
                 var it = new Item { e = c, m = Margin(c, cw) };
                 Measure(c, cw, ch, out float mw, out float mh);
                 it.main = row ? mw : mh;
-                it.minMain = row ? MinW(c, cw) : MinH(c, ch);
+                it.minMain = row ? MinW(c, cw) : 0f;
                 bool crossSet = Px(Len(c, row ? (Func<IStyle, StyleLength>)(s => s.height) : s => s.width), row ? ch : cw) != null;
                 float crossMargins = row ? it.m.t + it.m.b : it.m.l + it.m.r;
                 it.cross = !crossSet && align == Align.Stretch
-                    ? Math.Max(row ? MinH(c, ch) : MinW(c, cw), crossAvail - crossMargins)
+                    ? Math.Max(row ? 0f : MinW(c, cw), crossAvail - crossMargins)
                     : (row ? mh : mw);
                 it.grow = Math.Max(0f, Flt(c, s => s.flexGrow, 0f));
                 it.shrink = Math.Max(0f, Flt(c, s => s.flexShrink, 1f));
@@ -251,12 +240,7 @@ namespace UnityEngine.UIElements
             free = Math.Max(0f, free);
 
             float pos = 0f, gap = 0f;
-            switch (justify)
-            {
-                case Justify.FlexEnd: pos = free; break;
-                case Justify.Center: pos = free * 0.5f; break;
-                case Justify.SpaceBetween: if (items.Count > 1) gap = free / (items.Count - 1); break;
-            }
+            if (justify == Justify.SpaceBetween && items.Count > 1) gap = free / (items.Count - 1);
 
             foreach (var it in items)
             {

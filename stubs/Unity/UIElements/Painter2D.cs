@@ -11,7 +11,7 @@ namespace UnityEngine.UIElements
 
     public class MeshGenerationContext
     {
-        internal MeshGenerationContext(VisualElement element, Painter2D painter)
+        internal MeshGenerationContext(Painter2D painter)
         {
             painter2D = painter;
         }

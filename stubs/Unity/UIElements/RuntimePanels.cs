@@ -47,16 +47,16 @@ namespace UnityEngine.UIElements
         public static void Update()
         {
             float w = Screen.width, h = Screen.height;
-            var changed = new List<Layout.Change>();
+            var changed = new List<VisualElement>();
             for (int pass = 0; pass < 8; pass++)
             {
                 changed.Clear();
                 foreach (var root in Roots()) Layout.LayoutRoot(root, w, h, changed);
                 if (changed.Count == 0) break;
-                foreach (var c in changed)
+                foreach (var e in changed)
                 {
-                    c.element.geometryChanged = true;
-                    EventDispatch.Send(new GeometryChangedEvent { oldRect = c.oldRect, newRect = c.newRect }, c.element);
+                    e.geometryChanged = true;
+                    EventDispatch.Send(new GeometryChangedEvent(), e);
                 }
             }
 
@@ -69,7 +69,7 @@ namespace UnityEngine.UIElements
                 if (handlers == null) continue;
                 var painter = new Painter2D();
                 e.lastRepaint = painter;
-                handlers(new MeshGenerationContext(e, painter));
+                handlers(new MeshGenerationContext(painter));
             }
         }
 
@@ -111,14 +111,12 @@ namespace UnityEngine.UIElements
             return null;
         }
 
-        public static bool SendPointerDown(Vector2 panelPosition, int pointerId = 0, int button = 0) =>
-            SendPointer<PointerDownEvent>(panelPosition, pointerId, button);
+        // The host's one pointer: the mouse, pressing its left button.
+        public static bool SendPointerDown(Vector2 panelPosition) => SendPointer<PointerDownEvent>(panelPosition, 0, 0);
 
-        public static bool SendPointerMove(Vector2 panelPosition, int pointerId = 0) =>
-            SendPointer<PointerMoveEvent>(panelPosition, pointerId, -1);
+        public static bool SendPointerMove(Vector2 panelPosition) => SendPointer<PointerMoveEvent>(panelPosition, 0, -1);
 
-        public static bool SendPointerUp(Vector2 panelPosition, int pointerId = 0, int button = 0) =>
-            SendPointer<PointerUpEvent>(panelPosition, pointerId, button);
+        public static bool SendPointerUp(Vector2 panelPosition) => SendPointer<PointerUpEvent>(panelPosition, 0, 0);
 
         // Down then up at the centre of the element's worldBound.
         public static bool Click(VisualElement e)

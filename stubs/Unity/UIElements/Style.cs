@@ -7,13 +7,13 @@ using UnityEngine;
 namespace UnityEngine.UIElements
 {
     // Undefined means "the value field holds the value"; Null means "not set here".
-    public enum StyleKeyword { Undefined, Null, Auto, None, Initial }
+    public enum StyleKeyword { Undefined, Null }
 
     public enum LengthUnit { Pixel, Percent }
 
     public enum Position { Relative, Absolute }
     public enum FlexDirection { Column, Row }
-    public enum Justify { FlexStart, Center, FlexEnd, SpaceBetween }
+    public enum Justify { FlexStart, SpaceBetween }
     public enum Align { Auto, FlexStart, Center, FlexEnd, Stretch }
 
     public struct Length
@@ -24,7 +24,6 @@ namespace UnityEngine.UIElements
         public LengthUnit unit { get; set; }
         public static Length Percent(float value) => new Length(value, LengthUnit.Percent);
         public static implicit operator Length(float value) => new Length(value);
-        public override string ToString() => unit == LengthUnit.Percent ? value + "%" : value + "px";
     }
 
     public struct StyleFloat
@@ -35,7 +34,6 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword { get; set; }
         public static implicit operator StyleFloat(float v) => new StyleFloat(v);
         public static implicit operator StyleFloat(StyleKeyword k) => new StyleFloat(k);
-        public override string ToString() => keyword == StyleKeyword.Undefined ? value.ToString() : keyword.ToString();
     }
 
     public struct StyleLength
@@ -48,7 +46,6 @@ namespace UnityEngine.UIElements
         public static implicit operator StyleLength(float v) => new StyleLength(v);
         public static implicit operator StyleLength(Length v) => new StyleLength(v);
         public static implicit operator StyleLength(StyleKeyword k) => new StyleLength(k);
-        public override string ToString() => keyword == StyleKeyword.Undefined ? value.ToString() : keyword.ToString();
     }
 
     public struct StyleColor
@@ -59,7 +56,6 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword { get; set; }
         public static implicit operator StyleColor(Color v) => new StyleColor(v);
         public static implicit operator StyleColor(StyleKeyword k) => new StyleColor(k);
-        public override string ToString() => keyword == StyleKeyword.Undefined ? value.ToString() : keyword.ToString();
     }
 
     public struct StyleEnum<T> where T : struct, Enum
@@ -70,7 +66,6 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword { get; set; }
         public static implicit operator StyleEnum<T>(T v) => new StyleEnum<T>(v);
         public static implicit operator StyleEnum<T>(StyleKeyword k) => new StyleEnum<T>(k);
-        public override string ToString() => keyword == StyleKeyword.Undefined ? value.ToString() : keyword.ToString();
     }
 
     // The properties the project sets. Values are stored only; the stand-in's layout reads the
@@ -85,7 +80,6 @@ namespace UnityEngine.UIElements
         StyleLength width { get; set; }
         StyleLength height { get; set; }
         StyleLength minWidth { get; set; }
-        StyleLength minHeight { get; set; }
         StyleFloat flexGrow { get; set; }
         StyleFloat flexShrink { get; set; }
         StyleEnum<FlexDirection> flexDirection { get; set; }
@@ -127,7 +121,6 @@ namespace UnityEngine.UIElements
         public StyleLength width { get; set; } = StyleKeyword.Null;
         public StyleLength height { get; set; } = StyleKeyword.Null;
         public StyleLength minWidth { get; set; } = StyleKeyword.Null;
-        public StyleLength minHeight { get; set; } = StyleKeyword.Null;
         public StyleFloat flexGrow { get; set; } = StyleKeyword.Null;
         public StyleFloat flexShrink { get; set; } = StyleKeyword.Null;
         public StyleEnum<FlexDirection> flexDirection { get; set; } = StyleKeyword.Null;

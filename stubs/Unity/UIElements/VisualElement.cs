@@ -42,8 +42,6 @@ namespace UnityEngine.UIElements
         // Stand-in only: the painter of this element's last repaint (null before the first one).
         public Painter2D lastRepaint { get; internal set; }
 
-        // Position and size in the parent's space (relative to the parent's top-left corner), pixels.
-        public Rect layout => layoutRect;
         // Position and size in panel space (top-left origin, pixels).
         public Rect worldBound => new Rect(worldX, worldY, layoutRect.width, layoutRect.height);
         // Local rect inside the border and the padding.
@@ -111,9 +109,7 @@ namespace UnityEngine.UIElements
             if (!string.IsNullOrEmpty(className) && !_classes.Contains(className)) _classes.Add(className);
         }
 
-
         public bool ClassListContains(string className) => _classes.Contains(className);
-
 
         // ---- queries: first match among the descendants (self excluded), depth first ----
 

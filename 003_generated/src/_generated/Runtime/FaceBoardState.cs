@@ -1,5 +1,5 @@
-using System.Runtime.CompilerServices;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 namespace MHBridge
 {
@@ -112,7 +112,7 @@ namespace MHBridge
 
         public static FaceBoardState For(MHFace face, FaceBoardAsset asset)
         {
-            if (face is null || asset == null) return null;
+            if (face == null || asset == null) return null;
             var boards = States.GetOrCreateValue(face);
             if (!boards.TryGetValue(asset, out var state)) boards[asset] = state = new FaceBoardState(asset);
             return state;
