@@ -41,7 +41,6 @@ namespace UnityEngine.UIElements
         {
             var a = f(e.inlineStyle);
             if (a.keyword == StyleKeyword.Undefined) return a.value;
-            if (a.keyword != StyleKeyword.Null) return initial;
             var b = f(e.sheetStyle);
             return b.keyword == StyleKeyword.Undefined ? b.value : initial;
         }
@@ -50,7 +49,6 @@ namespace UnityEngine.UIElements
         {
             var a = f(e.inlineStyle);
             if (a.keyword == StyleKeyword.Undefined) return a.value;
-            if (a.keyword != StyleKeyword.Null) return initial;
             var b = f(e.sheetStyle);
             return b.keyword == StyleKeyword.Undefined ? b.value : initial;
         }
