@@ -4,6 +4,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using MHBridge.Showcase.Recording;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -41,19 +42,21 @@ namespace MHBridge.Example
         {
             var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             float Number(int i) => float.Parse(words[i], CultureInfo.InvariantCulture);
+            // A mistyped number leaves the line to the buttons, which answer nothing to it.
+            bool Numbers(int from) => words.Skip(from).All(w => float.TryParse(w, CultureInfo.InvariantCulture, out _));
             switch (words[0])
             {
-                case "frames" when words.Length == 2:
-                    Player.RunFrames(int.Parse(words[1], CultureInfo.InvariantCulture));
+                case "frames" when words.Length == 2 && int.TryParse(words[1], CultureInfo.InvariantCulture, out int frames):
+                    Player.RunFrames(frames);
                     return true;
-                case "drag" when words.Length == 4:
+                case "drag" when words.Length == 4 && Numbers(2):
                     bool dragged = Host.Drag(words[1], Number(2), Number(3));
                     Player.RunFrames(SettleFrames);
                     return dragged;
-                case "orbit" when words.Length == 3:
+                case "orbit" when words.Length == 3 && Numbers(1):
                     Host.Orbit(Number(1), Number(2));
                     return true;
-                case "scroll" when words.Length == 2:
+                case "scroll" when words.Length == 2 && Numbers(1):
                     Host.Scroll(Number(1));
                     return true;
                 case "choose" when words.Length >= 2:

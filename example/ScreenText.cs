@@ -35,7 +35,9 @@ namespace MHBridge.Example
                 var animator = face.GetComponent<Animator>();
                 if (animator != null && animator.runtimeAnimatorController != null)
                     sb.AppendLine("animator " + string.Join(", ", animator.parameters.Select(p =>
-                        p.name + "=" + (p.type == AnimatorControllerParameterType.Float ? F(animator.GetFloat(p.name)) : animator.GetBool(p.name) ? "set" : "-"))));
+                        p.name + "=" + (p.type == AnimatorControllerParameterType.Float ? F(animator.GetFloat(p.name))
+                            : p.type == AnimatorControllerParameterType.Int ? animator.GetInteger(p.name).ToString(CultureInfo.InvariantCulture)
+                            : animator.GetBool(p.name) ? "set" : "-"))));
                 sb.AppendLine(Face(face));
             }
             return sb.ToString().TrimEnd();

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using MHBridge.Example;
 using UnityEngine;
@@ -176,6 +177,19 @@ namespace MHBridge.Tests
             Assert.False(panel.gameObject.activeSelf || face.enableGuiControls);
             Assert.DoesNotContain("Face Board presets", ScreenText.Describe());
             Assert.Empty(RuntimePanels.Elements().OfType<FaceBoardElement>());
+        }
+
+        [Fact]
+        public void TheExampleAnswersNothingToAMistypedNumberAndReadsOn()
+        {
+            Player.EchoLog = false;
+            var (stdin, stdout, output) = (System.Console.In, System.Console.Out, new StringWriter());
+            System.Console.SetIn(new StringReader("Ada\nFace Board\ndrag CTRL_C_jaw 0 6x\ndrag CTRL_C_jaw 0 60\nquit\n"));
+            System.Console.SetOut(output);
+            try { Assert.Equal(0, Program.Main(new string[0])); }
+            finally { System.Console.SetIn(stdin); System.Console.SetOut(stdout); }
+            Assert.Contains("Nothing on the screen answers to 'drag CTRL_C_jaw 0 6x'.", output.ToString());
+            Assert.Contains("CTRL_C_jaw.ty=1, jaw (25.00, 0.00, 0.00)", output.ToString());
         }
     }
 }

@@ -14,7 +14,8 @@ namespace MHBridge
     public static class MHPoseLoop
     {
         private static readonly List<MHPoseStageBehaviour> Stages = new List<MHPoseStageBehaviour>();
-        private static readonly Comparison<MHPoseStageBehaviour> ByOrder = (a, b) => a.PoseStageOrder.CompareTo(b.PoseStageOrder);
+        private static readonly Func<MHPoseStageBehaviour, int> OrderOf = s => s == null ? int.MaxValue : s.PoseStageOrder;
+        private static readonly Comparison<MHPoseStageBehaviour> ByOrder = (a, b) => OrderOf(a).CompareTo(OrderOf(b));
         private static readonly Predicate<MHPoseStageBehaviour> IsDead = s => s == null;
         private static bool _sortDirty;
         private static bool _hasDead;
@@ -36,7 +37,13 @@ namespace MHBridge
             if (stage == null)
                 return;
 
-            Stages.Remove(stage);
+            // Emptied, not removed, so a loop under way skips no other stage; empty slots sort last and Run drops them.
+            int i = Stages.IndexOf(stage);
+            if (i >= 0)
+            {
+                Stages[i] = null;
+                _hasDead = true;
+            }
         }
 
         private static void Run()
