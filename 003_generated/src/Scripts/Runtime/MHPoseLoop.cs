@@ -14,7 +14,6 @@ namespace MHBridge
     public static class MHPoseLoop
     {
         private static readonly List<MHPoseStageBehaviour> Stages = new List<MHPoseStageBehaviour>();
-        private static readonly Func<MHPoseStageBehaviour, int> OrderOf = s => s == null ? int.MaxValue : s.PoseStageOrder;
         private static readonly Comparison<MHPoseStageBehaviour> ByOrder = (a, b) => OrderOf(a).CompareTo(OrderOf(b));
         private static readonly Predicate<MHPoseStageBehaviour> IsDead = s => s == null;
         private static bool _sortDirty;
@@ -22,6 +21,9 @@ namespace MHBridge
         private static bool _injected;
 
         public static bool Injected => _injected;
+
+        // An emptied slot sorts last.
+        private static int OrderOf(MHPoseStageBehaviour stage) => stage == null ? int.MaxValue : stage.PoseStageOrder;
 
         internal static void Register(MHPoseStageBehaviour stage)
         {
@@ -37,7 +39,7 @@ namespace MHBridge
             if (stage == null)
                 return;
 
-            // Emptied, not removed, so a loop under way skips no other stage; empty slots sort last and Run drops them.
+            // Emptied, not removed, so a loop under way skips no other stage; Run drops the slot.
             int i = Stages.IndexOf(stage);
             if (i >= 0)
             {
