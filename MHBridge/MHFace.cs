@@ -220,7 +220,7 @@ public sealed class MHFace : MHPoseStageBehaviour
     private string[] rawNames;
     private float[] rawValues;
     private float[] neutral, delta, final;
-    private int[][] frameChannel;           // per face renderer: RigLogic output channel per blend shape, or -1
+    private int[][] rendererChannels;           // per face renderer: RigLogic output channel per blend shape, or -1
     private int[][] wmapIdx;                // [11][4] wmap output indices; -1 = no region → weight 0
     private int[] wmaskPropId;                // property ids ("_WMask0".."_WMask10")
 
@@ -272,21 +272,21 @@ public sealed class MHFace : MHPoseStageBehaviour
         // count; otherwise the channels are looked up from the DNA per slot.
         if (faceRenderers != null)
         {
-            frameChannel = new int[faceRenderers.Length][];
+            rendererChannels = new int[faceRenderers.Length][];
             for (int r = 0; r < faceRenderers.Length; r++)
             {
                 var smr = faceRenderers[r];
                 Mesh mesh = smr != null ? smr.sharedMesh : null;
-                if (mesh == null) { frameChannel[r] = System.Array.Empty<int>(); continue; }
+                if (mesh == null) { rendererChannels[r] = System.Array.Empty<int>(); continue; }
                 int slotCount = mesh.blendShapeCount;
                 var chans = (blendShapeChannelMap != null && r < blendShapeChannelMap.Length
                                 ? blendShapeChannelMap[r]?.channels : null);
-                if (chans != null && chans.Length == slotCount) { frameChannel[r] = chans; continue; }
-                frameChannel[r] = new int[slotCount];
+                if (chans != null && chans.Length == slotCount) { rendererChannels[r] = chans; continue; }
+                rendererChannels[r] = new int[slotCount];
                 int rendererMeshIndex = (faceRendererMeshIndices != null && r < faceRendererMeshIndices.Length)
                     ? faceRendererMeshIndices[r] : -1;
                 for (int k = 0; k < slotCount; k++)
-                    frameChannel[r][k] = rendererMeshIndex >= 0
+                    rendererChannels[r][k] = rendererMeshIndex >= 0
                         ? MHBridgeNative.MHR_GetMeshBlendShapeChannelIndex(_rig.DnaHandle, rendererMeshIndex, k)
                         : -1;
             }
@@ -382,7 +382,7 @@ public sealed class MHFace : MHPoseStageBehaviour
             MHConvert.ApplyJointLocal(bones[i], final, b, transScale);
         }
         // RigLogic corrective blend shapes on LOD0 only; the pupil aperture reads the same outputs.
-        bool driveBlendShapes = applyBlendShapes && active == 0 && frameChannel != null;
+        bool driveBlendShapes = applyBlendShapes && active == 0 && rendererChannels != null;
         if ((driveBlendShapes || applyPupilDilation) && bsOut != null)
         {
             int got = _rig.GetBlendShapeOutputs(bsOut);
@@ -391,7 +391,7 @@ public sealed class MHFace : MHPoseStageBehaviour
                 for (int r = 0; r < faceRenderers.Length; r++)
                 {
                     var smr = faceRenderers[r];
-                    var chans = frameChannel[r];
+                    var chans = rendererChannels[r];
                     if (smr == null || chans == null) continue;
                     for (int k = 0; k < chans.Length; k++)
                     {

@@ -108,7 +108,7 @@ namespace MHBridge.Showcase.Recording
         /// </remarks>
         public static List<Shot> PickShots(ShotList list, string group = null)
         {
-            List<Shot> corpus = new List<Shot>();
+            List<Shot> picked = new List<Shot>();
 
             if (!string.IsNullOrEmpty(group))
             {
@@ -116,11 +116,11 @@ namespace MHBridge.Showcase.Recording
                 {
                     if (shot != null && shot.enabled && InGroup(shot.id, group))
                     {
-                        corpus.Add(shot);
+                        picked.Add(shot);
                     }
                 }
 
-                return corpus;
+                return picked;
             }
 
             bool soloActive = false;
@@ -141,11 +141,11 @@ namespace MHBridge.Showcase.Recording
 
                 if (soloActive == false || shot.solo)
                 {
-                    corpus.Add(shot);
+                    picked.Add(shot);
                 }
             }
 
-            return corpus;
+            return picked;
         }
 
         static bool InGroup(string id, string group)
@@ -812,7 +812,7 @@ namespace MHBridge.Showcase.Recording
 
                 // The axis the orbit tilts about: across the flat offset when the camera follows
                 // its pivot, otherwise the scene camera's own right.
-                Vector3 towardPose = follow && flat.sqrMagnitude > 1e-6f
+                Vector3 tiltAxis = follow && flat.sqrMagnitude > 1e-6f
                     ? Vector3.Cross(Vector3.up, -flat).normalized
                     : scenePose.rotation * Vector3.right;
 
@@ -823,14 +823,14 @@ namespace MHBridge.Showcase.Recording
 
                 // The horizontal turn is taken about world up, the tilt about the axis above.
                 Quaternion rotation = Quaternion.AngleAxis(-yaw, Vector3.up) *
-                                      Quaternion.AngleAxis(pitch, towardPose);
+                                      Quaternion.AngleAxis(pitch, tiltAxis);
 
                 float dolly = Mathf.Lerp(1f, move.dolly, k);
 
                 // The focus point rises with the lift.
-                Vector3 focus = Vector3.up * Mathf.Lerp(0f, move.lift, k);
+                Vector3 rise = Vector3.up * Mathf.Lerp(0f, move.lift, k);
 
-                sample.lookAt = lookAt + focus;
+                sample.lookAt = lookAt + rise;
                 sample.distance = Mathf.Max(MinFocusDistance, pivotOffset.magnitude) * dolly;
                 sample.position = sample.lookAt + rotation * pivotOffset * dolly;
 
@@ -1005,12 +1005,12 @@ namespace MHBridge.Showcase.Recording
                 Vector2[] to = _neutral;
                 float blend = 0f;
 
-                float select = seconds - _sequence.leadIn;
-                if (select > 0f)
+                float afterLeadIn = seconds - _sequence.leadIn;
+                if (afterLeadIn > 0f)
                 {
                     float beat = _sequence.blend + _sequence.hold;
-                    int index = Mathf.FloorToInt(select / beat);
-                    float s = select - index * beat;
+                    int index = Mathf.FloorToInt(afterLeadIn / beat);
+                    float s = afterLeadIn - index * beat;
 
                     from = index == 0 ? _neutral : _poses[Mathf.Min(index - 1, _poses.Count - 1)];
                     to = index < _poses.Count ? _poses[index] : _neutral;
