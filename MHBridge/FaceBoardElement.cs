@@ -126,8 +126,7 @@ namespace MHBridge
         void BuildLayers()
         {
             BuildSlices(_asset?.decorations, controls: false);
-            var controls = _asset?.controls;
-            BuildSlices(controls, controls: true);
+            BuildSlices(_asset?.controls, controls: true);
         }
         void BuildSlices(BoardShape[] arr, bool controls)
         {
@@ -213,7 +212,7 @@ namespace MHBridge
             (byte)(c.r + (255 - c.r) * 0.35f), (byte)(c.g + (255 - c.g) * 0.35f), (byte)(c.b + (255 - c.b) * 0.35f), c.a);
         void OnPointerDown(PointerDownEvent e)
         {
-            if (e.target != (object)this) return;
+            if (e.target != this) return;
             var b = ToBoard(e.localPosition);
             int i = Pick(b);
             if (i < 0) return;
@@ -223,7 +222,7 @@ namespace MHBridge
         }
         void OnPointerMove(PointerMoveEvent e)
         {
-            if (e.target != (object)this) return;
+            if (e.target != this) return;
             var b = ToBoard(e.localPosition);
             if (_dragged >= 0) { _state.SetHandlePos(_dragged, b + _grabOffset); RepaintControls(); onChanged?.Invoke(); e.StopPropagation(); return; }
             int h = Pick(b);
@@ -273,7 +272,7 @@ namespace MHBridge
                 _owner = owner; _controls = controls; _from = from; _to = to;
                 pickingMode = PickingMode.Ignore;
                 style.position = Position.Absolute; style.left = style.top = style.right = style.bottom = 0f;
-                base.generateVisualContent += OnGenerate;
+                generateVisualContent += OnGenerate;
             }
             void OnGenerate(MeshGenerationContext mgc)
             {

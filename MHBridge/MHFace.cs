@@ -240,7 +240,7 @@ public sealed class MHFace : MHPoseStageBehaviour
     {
         if (_rig != null) return true;
         if (dnaAsset == null) { Debug.LogError("[MHFace] dnaAsset is not set.", this); return false; }
-        _rig = MHRig.LoadFromMemory(dnaAsset.Bytes, 0);
+        _rig = MHRig.LoadFromMemory(dnaAsset.Bytes, MHBridgeNative.LAYER_ALL);
         if (_rig == null) { Debug.LogError("[MHFace] failed to load DNA: " + MHRig.LastError, this); return false; }
         jointFloatCount = _rig.JointOutputFloatCount;
         rawCount = _rig.RawControlCount;

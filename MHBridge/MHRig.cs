@@ -14,10 +14,10 @@ namespace MHBridge
 
         private MHRig() { }
 
-        public static MHRig LoadFromFile(string path, int dataLayer = 0)
+        public static MHRig LoadFromFile(string path, int dataLayer = MHBridgeNative.LAYER_ALL)
             => Finish(MHBridgeNative.MHR_LoadDNA(path, dataLayer), $"MHR_LoadDNA('{path}')");
 
-        public static MHRig LoadFromMemory(byte[] dnaBytes, int dataLayer = 0)
+        public static MHRig LoadFromMemory(byte[] dnaBytes, int dataLayer = MHBridgeNative.LAYER_ALL)
         {
             if (dnaBytes == null || dnaBytes.Length == 0) { LastError = "DNA byte buffer is null/empty."; return null; }
             return Finish(MHBridgeNative.MHR_LoadDNAFromMemory(dnaBytes, dnaBytes.Length, dataLayer), "MHR_LoadDNAFromMemory");
@@ -68,7 +68,7 @@ namespace MHBridge
             return b;
         }
 
-        public float TranslationScale => MHBridgeNative.MHR_GetTranslationUnit(_dna) == 0 ? 0.01f : 1f;
+        public float TranslationScale => MHBridgeNative.MHR_GetTranslationUnit(_dna) == MHBridgeNative.TRANSLATION_CM ? 0.01f : 1f;
         public int GetNeutralJointValues(float[] buf) => MHBridgeNative.MHR_GetNeutralJointValues(_rig, buf, buf.Length);
 
         // ---- instance ops ----

@@ -289,11 +289,10 @@ namespace MHBridge.Showcase
 
         private void ApplyCamera()
         {
-            Vector3 cameraPivot = pivot;
             Vector3 direction = Quaternion.Euler(-pitch, yaw, 0f) * new Vector3(0f, 0f, distance);
-            Vector3 worldPosition = cameraPivot + direction; worldPosition.y = Mathf.Max(0.05f, worldPosition.y);
+            Vector3 worldPosition = pivot + direction; worldPosition.y = Mathf.Max(0.05f, worldPosition.y);
             worldPosition.z = Mathf.Max(minCameraZ, worldPosition.z);
-            Quaternion lookRotation = Quaternion.LookRotation(cameraPivot - worldPosition, Vector3.up);
+            Quaternion lookRotation = Quaternion.LookRotation(pivot - worldPosition, Vector3.up);
             float boardSpace =
                 bodyFraming * 0.5f /
                 Mathf.Tan(viewCamera.fieldOfView * Mathf.Deg2Rad * 0.5f);
@@ -310,7 +309,7 @@ namespace MHBridge.Showcase
             Vector3 shiftedPosition = worldPosition + shift;
             shiftedPosition.z = Mathf.Max(minCameraZ, shiftedPosition.z);
             viewCamera.transform.position = shiftedPosition; viewCamera.transform.rotation = lookRotation;
-            float hitDistance = Vector3.Distance(worldPosition, cameraPivot) + focusOffset;
+            float hitDistance = Vector3.Distance(worldPosition, pivot) + focusOffset;
             if (headViewActive && headFocusSphere != null && headFocusSphere.enabled &&
                 headFocusSphere.gameObject.activeInHierarchy)
             {

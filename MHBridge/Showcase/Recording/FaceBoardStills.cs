@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.IO;
-using MHBridge;
 using UnityEngine;
 
 namespace MHBridge.Showcase.Recording
@@ -112,7 +111,7 @@ namespace MHBridge.Showcase.Recording
                 }
 
                 // A few frames for the new pose to render before the grab.
-                for (int j = 0; j < 4; j++)
+                for (int j = 0; j < SettleFrames; j++)
                 {
                     yield return null;
                 }

@@ -187,9 +187,3 @@ namespace UnityEngine
         }
     }
 }
-
-namespace UnityEngine.Animations
-{
-    // The project imports this namespace; nothing in it is called.
-    internal static class NamespaceAnchor { }
-}
