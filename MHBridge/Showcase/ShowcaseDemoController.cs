@@ -196,11 +196,11 @@ namespace MHBridge.Showcase
         {
             if (current == null) return;
             hairCleanupVersion++;
-            bool undeployingStrands = strands != null && strands.gameObject.activeSelf;
+            bool strandsWereShown = strands != null && strands.gameObject.activeSelf;
             if (cards != null) { if (showCards) foreach (Transform child in cards) child.gameObject.SetActive(true); cards.gameObject.SetActive(showCards); }
             if (strands != null) strands.gameObject.SetActive(showStrands);
             // Release unused strand assets only after the switch has completed.
-            if (undeployingStrands && !showStrands) StartCoroutine(CleanupStrands(hairCleanupVersion));
+            if (strandsWereShown && !showStrands) StartCoroutine(CleanupStrands(hairCleanupVersion));
             RefreshLabels(); RefreshNotices();
         }
 
