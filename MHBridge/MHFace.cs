@@ -220,7 +220,7 @@ public sealed class MHFace : MHPoseStageBehaviour
     private string[] rawNames;
     private float[] rawValues;
     private float[] neutral, delta, final;
-    private int[][] rendererChannels;           // per face renderer: RigLogic output channel per blend shape, or -1
+    private int[][] rendererChannels;       // per face renderer: RigLogic output channel per blend shape, or -1
     private int[][] wmapIdx;                // [11][4] wmap output indices; -1 = no region → weight 0
     private int[] wmaskPropId;                // property ids ("_WMask0".."_WMask10")
 

@@ -111,7 +111,7 @@ namespace MHBridge.Showcase.Recording
                 }
 
                 // A few frames for the new pose to render before the grab.
-                for (int j = 0; j < SettleFrames; j++)
+                for (int j = 0; j < 4; j++)
                 {
                     yield return null;
                 }
